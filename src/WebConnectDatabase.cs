@@ -376,6 +376,20 @@ public partial class WebConnectDatabase
         return S1;
     }
 
+    /// <summary>
+    /// Takes the connection string from the UDL file. False when the file or its string is missing.
+    /// There is no Data Link dialog here, so ShowDialog is not acted on.
+    /// </summary>
+    public bool GetDbConnectString(bool ShowDialog)
+    {
+        String ConnStr = ReadConnectString();
+        if (String.IsNullOrEmpty(ConnStr))
+            return false;
+
+        ConnectString = ConnStr;
+        return true;
+    }
+
     //Try reading a UDL file, or test a default setting, false if both fails
     public bool TryUDLConnect(String CatalogName)
     {
@@ -2280,7 +2294,49 @@ DEALLOCATE domainsCursor;
         return true;
     }
 
-    
+    /// <summary>
+    /// Replaces every stored password by the upper-case hex SHA-1 of its UTF-8 bytes. A NULL
+    /// password stays NULL. Without a connection nothing is done.
+    /// </summary>
+    public void UpdateDBPasswords()
+    {
+        if (gDbConn.State != System.Data.ConnectionState.Open)
+            return;
+
+        ArrayList Pairs = new ArrayList();
+
+        using (OleDbCommand cmdDB = new OleDbCommand())
+        {
+            try
+            {
+                cmdDB.Connection = this.gDbConn;
+                cmdDB.CommandText = "SELECT ID, Password FROM Accounts";
+
+                OleDbDataReader DataReader = cmdDB.ExecuteReader();
+                while (DataReader.Read())
+                {
+                    if (DataReader[1] != DBNull.Value)
+                        Pairs.Add(new PasswordIDPair(Convert.ToInt32(DataReader[0]), DataReader[1].ToString()));
+                }
+                DataReader.Close();
+
+                cmdDB.CommandText = "UPDATE Accounts SET Password = ? WHERE ID = ?";
+                foreach (PasswordIDPair Pair in Pairs)
+                {
+                    byte[] Hash = System.Security.Cryptography.SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(Pair.Pass));
+
+                    cmdDB.Parameters.Clear();
+                    cmdDB.Parameters.AddWithValue("Password", BitConverter.ToString(Hash).Replace("-", ""));
+                    cmdDB.Parameters.AddWithValue("ID", Pair.ID);
+                    cmdDB.ExecuteNonQuery();
+                }
+            }
+            catch (OleDbException ex)
+            {
+                Debug.WriteLine("Error on UpdateDBPasswords:" + ex.Message);
+            }
+        }
+    }
 
     /// <summary>
     /// Joins the queue into one text for display or editing. Each statement loses one trailing

@@ -1,0 +1,11 @@
+namespace WebConnectDbSetup
+{
+    /// <summary>
+    /// One IIS web site found by ISSConfig: its metabase path and its home directory.
+    /// </summary>
+    class WebSiteInfo
+    {
+        public string WebSite;
+        public string Path;
+    }
+}
