@@ -111,6 +111,7 @@ namespace WebConnectDbSetup
                       // "login.srf,Default.htm" becomes "Default.htm". A value of exactly
                       // "login.srf" throws here, and the outer catch ends the whole dump.
                       tmp=tmp.Substring(10);
+                      objPropertyValCollecti.RemoveAt(cc);
                       objPropertyValCollecti.Insert(cc,tmp);
                       WebConnectDatabase.MyDebug("Change DefaultDoc #1:"+tmp);
                       rootEntry.CommitChanges();
