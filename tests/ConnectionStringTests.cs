@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using Xunit;
 using WebConnectDbSetup;
 
@@ -7,21 +8,8 @@ using WebConnectDbSetup;
 
 namespace WebConnectDbSetup.Tests
 {
-    public class ConnectionStringTests : IDisposable
+    public class ConnectionStringTests : TestMachine
     {
-        static readonly string Udl = Path.Combine(WebConnectDatabase.GetConfigFolder(), "DB.UDL");
-
-        public ConnectionStringTests()
-        {
-            Directory.CreateDirectory(WebConnectDatabase.GetConfigFolder());
-            File.Delete(Udl);
-        }
-
-        public void Dispose()
-        {
-            File.Delete(Udl);
-        }
-
         [Fact]
         public void ConnectionStringRulesReadEachKeyOrNothing()
         {
@@ -60,6 +48,18 @@ namespace WebConnectDbSetup.Tests
             Assert.Equal(ConnStr, WebConnectDatabase.ReadConnectString());
         }
 
+        [Fact]
+        public void LocalServerIsKnownByNameOrAddress()
+        {
+            WebConnectDatabase Db = new WebConnectDatabase();
+            foreach (string Computer in new string[] { "(local)", "localhost", Dns.GetHostName(), "no-such-host.invalid" })
+            {
+                WebConnectDatabase.WriteConnectString(LocalString("Shop").Replace("Data Source=.", "Data Source=" + Computer + "\\SQLEXPRESS"));
+                Assert.True(Db.GetDbConnectString(false));
+                Assert.Equal(Computer != "no-such-host.invalid", Db.IsDataSourceLocalIP());
+            }
+        }
+
         [Theory]
         [InlineData("master")]
         [InlineData("MODEL")]
@@ -69,7 +69,7 @@ namespace WebConnectDbSetup.Tests
         public void UdlOnASystemOrNoCatalogIsNotValid(string Catalog)
         {
             Assert.False(WebConnectDatabase.IsUDLFileToValidDB());
-            WebConnectDatabase.WriteConnectString("Provider=SQLOLEDB;Integrated Security=SSPI;Initial Catalog=" + Catalog + ";Data Source=.");
+            WebConnectDatabase.WriteConnectString(LocalString(Catalog));
             Assert.False(WebConnectDatabase.IsUDLFileToValidDB());
         }
     }
