@@ -27,7 +27,8 @@ namespace System.Data.OleDb
 
         public OleDbDataReader ExecuteReader()
         {
-            return new OleDbDataReader(Connection.Server.Query(OpenConnection().OpenDatabase(), Statement()));
+            SqlServerStandIn.Database Db = OpenConnection().OpenDatabase();
+            return new OleDbDataReader(Connection.Server.Query(Db, Statement()));
         }
 
         public void Dispose()
