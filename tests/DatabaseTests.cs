@@ -28,6 +28,14 @@ namespace WebConnectDbSetup.Tests
             return Db;
         }
 
+        // The version that a new connection reads from the catalog
+        static int StoredVersion(string Catalog)
+        {
+            WebConnectDatabase Db = Connect(Catalog);
+            Db.SetDbVersion();
+            return Db.GetDbVersion();
+        }
+
         [Fact]
         public void StartCreatesTheCatalogThenLeavesItAsItIs()
         {
@@ -39,9 +47,7 @@ namespace WebConnectDbSetup.Tests
             string ConnStr = WebConnectDatabase.ReadConnectString();
             Assert.StartsWith("Provider=SQLOLEDB;Integrated Security=SSPI;", ConnStr);
             Assert.Equal(Computer + "\\SQLEXPRESS", WebConnectDatabase.ConnStrGetDataSource(ConnStr));
-            WebConnectDatabase Db = Connect(WebConnectDatabase.ConnStrGetInitialCatalog(ConnStr));
-            Db.SetDbVersion();
-            Assert.Equal(11, Db.GetDbVersion());
+            Assert.Equal(11, StoredVersion(WebConnectDatabase.ConnStrGetInitialCatalog(ConnStr)));
 
             Assert.Equal(0, Start(out Sql));
             Assert.DoesNotContain("CREATE", Sql);
@@ -56,9 +62,7 @@ namespace WebConnectDbSetup.Tests
 
             Assert.Equal(0, Start(out Sql, "/CATALOG:Shop"));
             Assert.Equal("Shop", WebConnectDatabase.ConnStrGetInitialCatalog(WebConnectDatabase.ReadConnectString()));
-            WebConnectDatabase Db = Connect("Shop");
-            Db.SetDbVersion();
-            Assert.Equal(11, Db.GetDbVersion());
+            Assert.Equal(11, StoredVersion("Shop"));
         }
 
         [Fact]
@@ -114,9 +118,7 @@ namespace WebConnectDbSetup.Tests
             Assert.True(RowExists(Db, "Select Login_Name from Accounts where Password = '" + Hash + "'"));
             Assert.False(RowExists(Db, "Select Login_Name from Accounts where Password = '<TRIAL_PASSWORD_HASH>'"));
             Assert.False(Db.UpgradeDb());
-            WebConnectDatabase Again = Connect("Shop");
-            Again.SetDbVersion();
-            Assert.Equal(11, Again.GetDbVersion());
+            Assert.Equal(11, StoredVersion("Shop"));
         }
 
         [Fact]
