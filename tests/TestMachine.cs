@@ -7,7 +7,8 @@ namespace WebConnectDbSetup.Tests
 {
     /// <summary>
     /// This machine as each test finds it: its own SQL Server state folder and metabase file, no
-    /// DB.UDL, and no SQL Server instance listed in the registry unless the test lists one.
+    /// DB.UDL, and no SQL Server instance listed in the registry unless the test lists one. Meant
+    /// for the stand-ins: it removes the registry key of the SQL Server instances.
     /// </summary>
     public abstract class TestMachine : IDisposable
     {
@@ -16,7 +17,6 @@ namespace WebConnectDbSetup.Tests
         protected readonly string Folder = Path.Combine(Path.GetTempPath(), "setup-test-" + Guid.NewGuid().ToString("N"));
         protected readonly string Metabase;
         protected readonly string Computer;
-        bool Listed;
 
         protected TestMachine()
         {
@@ -29,13 +29,13 @@ namespace WebConnectDbSetup.Tests
             Computer = Environment.GetEnvironmentVariable("COMPUTERNAME");
             Directory.CreateDirectory(WebConnectDatabase.GetConfigFolder());
             File.Delete(Udl);
+            Registry.LocalMachine.DeleteSubKeyTree(SqlServerKey, false);
         }
 
         public void Dispose()
         {
             File.Delete(Udl);
-            if (Listed)
-                Registry.LocalMachine.DeleteSubKeyTree(SqlServerKey, false);
+            Registry.LocalMachine.DeleteSubKeyTree(SqlServerKey, false);
             Directory.Delete(Folder, true);
         }
 
@@ -43,7 +43,6 @@ namespace WebConnectDbSetup.Tests
         {
             using (RegistryKey Key = Registry.LocalMachine.CreateSubKey(SqlServerKey))
                 Key.SetValue("InstalledInstances", new string[] { Instance }, RegistryValueKind.MultiString);
-            Listed = true;
         }
 
         protected static string LocalString(string Catalog)
