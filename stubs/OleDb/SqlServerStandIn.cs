@@ -136,17 +136,19 @@ namespace System.Data.OleDb
             Match m = Regex.Match(Sql, @"^\s*create\s+database\s+(?<name>" + Name + @")\s*$", Options);
             if (m.Success)
             {
-                if (Catalogs.ContainsKey(Unquote(m.Groups["name"].Value)))
-                    throw new OleDbException("Database '" + Unquote(m.Groups["name"].Value) + "' already exists. Choose a different database name.");
-                Catalogs[Unquote(m.Groups["name"].Value)] = new Database();
+                string NewCatalog = Unquote(m.Groups["name"].Value);
+                if (Catalogs.ContainsKey(NewCatalog))
+                    throw new OleDbException("Database '" + NewCatalog + "' already exists. Choose a different database name.");
+                Catalogs[NewCatalog] = new Database();
                 return -1;
             }
 
             m = Regex.Match(Sql, @"^\s*create\s+table\s+" + Object + @"\s*\(", Options);
             if (m.Success)
             {
-                if (Db.Tables.ContainsKey(Unquote(m.Groups["name"].Value)))
-                    throw Exists(m.Groups["name"].Value);
+                string TableName = Unquote(m.Groups["name"].Value);
+                if (Db.Tables.ContainsKey(TableName))
+                    throw Exists(TableName);
 
                 Table New = new Table();
                 foreach (string Part in List(Sql, m.Index + m.Length))
@@ -155,7 +157,7 @@ namespace System.Data.OleDb
                     if (Column.Success && !Regex.IsMatch(Column.Value.Trim(), "^(constraint|primary|unique|foreign|check|index)$", Options))
                         New.Columns.Add(Unquote(Column.Groups["name"].Value));
                 }
-                Db.Tables[Unquote(m.Groups["name"].Value)] = New;
+                Db.Tables[TableName] = New;
                 return -1;
             }
 
