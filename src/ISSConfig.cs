@@ -267,6 +267,7 @@ namespace WebConnectDbSetup
                           if (source.StartsWith("login.srf",StringComparison.OrdinalIgnoreCase)==false)
                           {
                             source="login.srf,"+source;                           // 27-01-2010
+                            objPropertyValCollection.RemoveAt(0);
                             objPropertyValCollection.Insert(0,source);
                             WebConnectDatabase.MyDebug("Change DefaultDoc:"+source);
                             entry1.CommitChanges();

@@ -59,7 +59,7 @@ namespace WebConnectDbSetup.Tests
 
             Assert.True(Configure());
             string[] DefaultDoc = Property(VirtualDir, "DefaultDoc");
-            Assert.Equal("login.srf,Default.htm", DefaultDoc[0]);
+            Assert.Equal(new string[] { "login.srf,Default.htm" }, DefaultDoc);
             string[] List = Property(Service, "WebSvcExtRestrictionList");
             Assert.DoesNotContain("0,C:\\old\\log.dll,0,Grp,Desc", List);
             foreach (string Name in Files)
