@@ -20,6 +20,8 @@ namespace WebConnectDbSetup.Tests
 
         protected TestMachine()
         {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                throw new PlatformNotSupportedException("These tests run on the stand-ins in stubs/, which are built in only off Windows; here they would delete the real SQL Server instance list and DB.UDL.");
             Metabase = Path.Combine(Folder, "MetaBase.xml");
             Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("SQLSERVER_STANDIN_DIR", Path.Combine(Folder, "sql"));
