@@ -2321,9 +2321,10 @@ DEALLOCATE domainsCursor;
                 DataReader.Close();
 
                 cmdDB.CommandText = "UPDATE Accounts SET Password = ? WHERE ID = ?";
+                System.Security.Cryptography.SHA1 Sha1 = System.Security.Cryptography.SHA1.Create();
                 foreach (PasswordIDPair Pair in Pairs)
                 {
-                    byte[] Hash = System.Security.Cryptography.SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(Pair.Pass));
+                    byte[] Hash = Sha1.ComputeHash(Encoding.UTF8.GetBytes(Pair.Pass));
 
                     cmdDB.Parameters.Clear();
                     cmdDB.Parameters.AddWithValue("Password", BitConverter.ToString(Hash).Replace("-", ""));
