@@ -89,15 +89,17 @@ namespace System.DirectoryServices
             {
                 EntryName = EntryPath.Substring(8, EntryPath.Length - 17);
                 ClassName = "Computer";
-                foreach (string Account in File.ReadAllLines("/etc/passwd"))
+                foreach (string Line in File.ReadAllLines("/etc/passwd"))
                 {
-                    DirectoryEntry User = new DirectoryEntry("WinNT://" + EntryName + "/" + Account.Split(':')[0]);
-                    User.EntryName = Account.Split(':')[0];
+                    string Account = Line.Split(':')[0];
+                    if (Account.Length == 0)
+                        continue;
+                    DirectoryEntry User = new DirectoryEntry("WinNT://" + EntryName + "/" + Account);
+                    User.EntryName = Account;
                     User.ClassName = "User";
                     User.Props = new PropertyCollection();
                     User.Entries = new List<DirectoryEntry>();
-                    if (User.EntryName.Length > 0)
-                        Entries.Add(User);
+                    Entries.Add(User);
                 }
             }
             else if (EntryPath.StartsWith("IIS://localhost/", StringComparison.OrdinalIgnoreCase))
