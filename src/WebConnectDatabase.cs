@@ -1812,7 +1812,7 @@ public partial class WebConnectDatabase
                 "    @retry_attempts=0,  \n" +
                 "    @retry_interval=0,  \n" +
                 "    @os_run_priority=0, @subsystem=N'CmdExec',  \n" +
-                "    @command=N'call bcp \"exec [netopcm].[dbo].[Log_ArchiveCleanup]\" queryout \"%TEMP%\\ArchiveLogCalterixCM.xml\" -c -T',  \n" +
+                "    @command=N'call bcp \"exec [" + DbName + "].[dbo].[Log_ArchiveCleanup]\" queryout \"%TEMP%\\ArchiveLogCalterixCM.xml\" -c -T',  \n" +
                 "    @flags=0 \n" +
                 "IF (@@ERROR <> 0 OR @ReturnCode <> 0) GOTO QuitWithRollback \n" +
                 "EXEC @ReturnCode = msdb.dbo.sp_add_jobstep @job_id=@jobId, @step_name=N'Renaming output file from previous step',  \n" +
@@ -1900,7 +1900,7 @@ public partial class WebConnectDatabase
                 "    @retry_attempts=0,  \n" +
                 "    @retry_interval=0,  \n" +
                 "    @os_run_priority=0, @subsystem=N'CmdExec',  \n" +
-                "    @command=N'call bcp \"exec [netopcm].[dbo].[Ticket_Vault_Archive]\" queryout \"%temp%\\TicketVaultCalterixCM.xml\" -c -T',  \n" +
+                "    @command=N'call bcp \"exec [" + DbName + "].[dbo].[Ticket_Vault_Archive]\" queryout \"%temp%\\TicketVaultCalterixCM.xml\" -c -T',  \n" +
                 "    @flags=0 \n" +
                 "IF (@@ERROR <> 0 OR @ReturnCode <> 0) GOTO QuitWithRollback \n" +
                 "EXEC @ReturnCode = msdb.dbo.sp_add_jobstep @job_id=@jobId, @step_name=N'Archiving old active tickets entries',  \n" +
@@ -1913,7 +1913,7 @@ public partial class WebConnectDatabase
                 "    @retry_attempts=0,  \n" +
                 "    @retry_interval=0,  \n" +
                 "    @os_run_priority=0, @subsystem=N'CmdExec',  \n" +
-                "    @command=N'call bcp \"exec [netopcm].[dbo].[Active_Tickets_Archive]\" queryout \"%temp%\\ActiveTicketsCalterixCM.xml\" -c -T',  \n" +
+                "    @command=N'call bcp \"exec [" + DbName + "].[dbo].[Active_Tickets_Archive]\" queryout \"%temp%\\ActiveTicketsCalterixCM.xml\" -c -T',  \n" +
                 "    @flags=0 \n" +
                 "IF (@@ERROR <> 0 OR @ReturnCode <> 0) GOTO QuitWithRollback \n" +
                 "EXEC @ReturnCode = msdb.dbo.sp_add_jobstep @job_id=@jobId, @step_name=N'Cleanup old ticket vault and active tickets entries',  \n" +
@@ -2094,7 +2094,7 @@ public partial class WebConnectDatabase
                 "@retry_attempts=0,  \n" +
                 "@retry_interval=0,  \n" +
                 "@os_run_priority=0, @subsystem=N'CmdExec',  \n" +
-                "@command=N'call bcp \"exec [netopcm].[dbo].[DebugLog_ArchiveCleanup]\" queryout \"%temp%\\DebugLogCalterixCM.xml\" -c -T',  \n" +
+                "@command=N'call bcp \"exec [" + DbName + "].[dbo].[DebugLog_ArchiveCleanup]\" queryout \"%temp%\\DebugLogCalterixCM.xml\" -c -T',  \n" +
                 "@flags=0 \n" +
                 "IF (@@ERROR <> 0 OR @ReturnCode <> 0) GOTO QuitWithRollback \n" +
                 "EXEC @ReturnCode = msdb.dbo.sp_add_jobstep @job_id=@jobId, @step_name=N'Renaming output file from previous step',  \n" +

@@ -91,6 +91,8 @@ namespace WebConnectDbSetup.Tests
             Assert.Contains("CREATE TABLE User_Information", Full);
             Assert.Contains("CREATE PROC [dbo].[CheckCSs]", Full);
             Assert.Contains("@job_name=N'Shop Log Archiving'", Full);
+            foreach (string Procedure in new string[] { "Log_ArchiveCleanup", "Ticket_Vault_Archive", "Active_Tickets_Archive", "DebugLog_ArchiveCleanup" })
+                Assert.Contains("bcp \"exec [Shop].[dbo].[" + Procedure + "]\"", Full);
             Assert.Contains("VALUES ('nod'", Full);
             Assert.True(Db.ExecuteSQLs(), Db.GetDBErrorString());
 
