@@ -1091,7 +1091,7 @@ public partial class WebConnectDatabase
             AddSql("ALTER TABLE [dbo].[Error_Strings] CHECK CONSTRAINT [FK_Error_Strings_Domains]\n");
         }
 
-        if (!CheckTableExists("Error_Strings"))
+        if (!CheckTableExists("Log"))
         {
             AddSql("ALTER TABLE [dbo].[Log]  WITH CHECK ADD  CONSTRAINT [FK_Log_Accounts] \n" +
                 "   FOREIGN KEY([Account_ID]) REFERENCES [dbo].[Accounts] ([ID])\n");
@@ -1119,7 +1119,7 @@ public partial class WebConnectDatabase
             AddSql("ALTER TABLE [dbo].[Ticket_Vault] CHECK CONSTRAINT [FK_Ticket_Vault_Connection_Hosts]\n");
         }
 
-        if (!CheckTableExists("Ticket_Vault"))
+        if (!CheckTableExists("Translated_Strings"))
         {
             AddSql("ALTER TABLE [dbo].[Translated_Strings]  WITH CHECK ADD  CONSTRAINT [FK_Translated_Strings_Domains]\n" +
                 "   FOREIGN KEY([Domain_ID]) REFERENCES [dbo].[Domains] ([ID])\n");
