@@ -28,7 +28,7 @@ namespace WebConnectDbSetup
             WebDB.InitLanguage();
 
             String Catalog = (String)Switches["catalog"];
-            if (!WebDB.TryUDLConnect(Catalog ?? WebConnectDatabase.ConnStrGetInitialCatalog(WebConnectDatabase.ReadConnectString() ?? "")))
+            if (!WebDB.TryUDLConnect(Catalog ?? WebConnectDatabase.ConnStrGetInitialCatalog(WebConnectDatabase.ReadConnectString())))
             {
                 Show("NoConnection", "Could not connect to the database server.");
                 return 1;

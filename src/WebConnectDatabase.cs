@@ -369,11 +369,11 @@ public partial class WebConnectDatabase
 
         StreamReader SW1 = new StreamReader(NewFile, System.Text.Encoding.Unicode);
         // The first two lines are the header written by WriteConnectString. The third is the
-        // connection string, or null when the file has fewer lines.
+        // connection string, or "" when the file has fewer lines.
         S1 = SW1.ReadLine(); S1 = SW1.ReadLine(); S1 = SW1.ReadLine();
         SW1.Close();
 
-        return S1;
+        return S1 ?? "";
     }
 
     /// <summary>

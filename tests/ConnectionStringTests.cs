@@ -40,6 +40,9 @@ namespace WebConnectDbSetup.Tests
             const string ConnStr = "Provider=SQLOLEDB;Integrated Security=SSPI;Initial Catalog=Shop;Data Source=PC";
             Assert.False(WebConnectDatabase.IsUDLFilePresent());
             Assert.Equal("", WebConnectDatabase.ReadConnectString());
+            File.WriteAllText(Udl, "");
+            Assert.Equal("", WebConnectDatabase.ReadConnectString());
+            Assert.False(WebConnectDatabase.IsUDLFileToValidDB());
 
             Assert.True(WebConnectDatabase.WriteConnectString("old"));
             Assert.True(WebConnectDatabase.WriteConnectString(ConnStr));
