@@ -228,8 +228,9 @@ namespace WebConnectDbSetup
               String path = wsi.WebSite+"/ROOT";
               string source;
               PropertyValueCollection objPropertyValCollection;
-              DirectoryEntry entry = new DirectoryEntry(path);
+              using (DirectoryEntry entry = new DirectoryEntry(path))
               foreach( DirectoryEntry entry1 in entry.Children )
+              using (entry1)
               {
                 // These are case-sensitive substring tests on the names of the stock IIS virtual
                 // directories, which are left untouched. Only the children of ROOT are edited
@@ -581,8 +582,9 @@ namespace WebConnectDbSetup
                   CentralFiles.RemoveAt(x);
                 }
               }
-              catch (Exception)
+              catch (Exception e)
               {
+                WebConnectDatabase.MyDebug("SearchFilesInDirectory - "+srchTxt+" in "+path+": "+e.Message);
               }
             }
             if (CentralFiles.Count!=0)

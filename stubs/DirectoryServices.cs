@@ -13,7 +13,7 @@ using System.Xml;
 
 namespace System.DirectoryServices
 {
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         private string EntryPath;
         private string EntryName;
@@ -59,6 +59,11 @@ namespace System.DirectoryServices
         public DirectoryEntries Children
         {
             get { Bind(); return new DirectoryEntries(Entries); }
+        }
+
+        // Holds no handle: the metabase file is read and written whole on each call
+        public void Dispose()
+        {
         }
 
         // Writes this key's properties back into the metabase, the values of each a line
