@@ -1079,6 +1079,10 @@ public partial class WebConnectDatabase
             AddSql("ALTER TABLE Configurations  WITH CHECK ADD  CONSTRAINT FK_Configurations_Domains\n" +
                 "   FOREIGN KEY(Domain_ID) REFERENCES Domains (ID)\n");
             AddSql("ALTER TABLE [dbo].[Configurations] CHECK CONSTRAINT [FK_Configurations_Domains]\n");
+        }
+
+        if (!CheckTableExists("Connection_Hosts"))
+        {
             AddSql("ALTER TABLE [dbo].[Connection_Hosts]  WITH CHECK ADD  CONSTRAINT [FK_Connection_Hosts_Accounts]\n" +
                 "   FOREIGN KEY([Account_ID]) REFERENCES [dbo].[Accounts] ([ID])\n");
             AddSql("ALTER TABLE [dbo].[Connection_Hosts] CHECK CONSTRAINT [FK_Connection_Hosts_Accounts]\n");

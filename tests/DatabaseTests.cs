@@ -146,8 +146,8 @@ namespace WebConnectDbSetup.Tests
         public void FailingStatementsAreCollectedAndTheRestStillRuns()
         {
             WebConnectDatabase Db = NewCatalog("Shop");
-            Db.PutSQLString("Create Database \"Shop\";\n\nCREATE TABLE Log(ID int);\n\nCREATE TABLE Translated_Strings(ID int);\n\n");
-            Assert.Equal(new string[] { "Create Database \"Shop\"", "\nCREATE TABLE Log(ID int)", "\nCREATE TABLE Translated_Strings(ID int)" }, Statements(Db));
+            Db.PutSQLString("Create Database \"Shop\";\n\nCREATE TABLE Log(ID int);\n\nCREATE TABLE Translated_Strings(ID int);\n\nCREATE TABLE Connection_Hosts(ID int);\n\n");
+            Assert.Equal(new string[] { "Create Database \"Shop\"", "\nCREATE TABLE Log(ID int)", "\nCREATE TABLE Translated_Strings(ID int)", "\nCREATE TABLE Connection_Hosts(ID int)" }, Statements(Db));
 
             Assert.False(Db.ExecuteSQLs());
             Assert.Contains("already exists", Db.GetDBErrorString());
@@ -156,6 +156,7 @@ namespace WebConnectDbSetup.Tests
             Assert.DoesNotContain("CREATE TABLE Log(", Db.GetSQLString());
             Assert.DoesNotContain("[FK_Log_Accounts]", Db.GetSQLString());
             Assert.DoesNotContain("[FK_Translated_Strings_Domains]", Db.GetSQLString());
+            Assert.DoesNotContain("[FK_Connection_Hosts_Accounts]", Db.GetSQLString());
 
             Db.PutSQLString("no statement");
             Db.ShowSql(true);
