@@ -383,7 +383,7 @@ public partial class WebConnectDatabase
     public bool GetDbConnectString(bool ShowDialog)
     {
         String ConnStr = ReadConnectString();
-        if (String.IsNullOrEmpty(ConnStr))
+        if (ConnStr.Length == 0)
             return false;
 
         ConnectString = ConnStr;
