@@ -81,9 +81,9 @@ namespace WebConnectDbSetup
 
             if (Switches.ContainsKey("iis"))
             {
-                ISSConfig Iss = new ISSConfig();
-                Iss.DoIt();
-                if (!Iss.UpdateISS())
+                IISConfig Iis = new IISConfig();
+                Iis.DoIt();
+                if (!Iis.UpdateIIS())
                     Show("IisError", "IIS could not be configured for the service.");
             }
 
@@ -91,7 +91,7 @@ namespace WebConnectDbSetup
             {
                 int TestNo;
                 Int32.TryParse((String)Switches["iistest"], out TestNo);
-                new ISSConfig().Test(TestNo);
+                new IISConfig().Test(TestNo);
             }
 
             if (Switches.ContainsKey("rights") && !WebConnectDatabase.AddIUSRRightsToFolder(WebConnectDatabase.Get_IUSR(true)))

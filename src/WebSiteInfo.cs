@@ -1,7 +1,7 @@
 namespace WebConnectDbSetup
 {
     /// <summary>
-    /// One IIS web site found by ISSConfig: its metabase path and its home directory.
+    /// One IIS web site found by IISConfig: its metabase path and its home directory.
     /// </summary>
     class WebSiteInfo
     {

@@ -47,9 +47,9 @@ namespace WebConnectDbSetup.Tests
 
         static bool Configure()
         {
-            ISSConfig Iss = new ISSConfig();
-            Iss.DoIt();
-            return Iss.UpdateISS();
+            IISConfig Iis = new IISConfig();
+            Iis.DoIt();
+            return Iis.UpdateIIS();
         }
 
         [Fact]
@@ -98,7 +98,7 @@ namespace WebConnectDbSetup.Tests
         {
             WriteMetabase("DefaultDoc=\"login.srf,index.htm\"", "DefaultDoc=\"login.srf,Default.htm\"");
 
-            new ISSConfig().Test(1);
+            new IISConfig().Test(1);
             Assert.Equal(new string[] { "index.htm" }, Property(Service, "DefaultDoc"));
             Assert.Equal(new string[] { "Default.htm" }, Property("/LM/W3SVC/1", "DefaultDoc"));
         }

@@ -6,7 +6,7 @@ using System.IO;
 
 namespace WebConnectDbSetup
 {
-    public class ISSConfig
+    public class IISConfig
     {
       private ArrayList WebSites;        // WebSiteInfo
       private ArrayList WebDirectory;
@@ -24,10 +24,10 @@ namespace WebConnectDbSetup
       private ArrayList CopyOfFiles;
       private WebConnectDatabase WebDB;
       private string GroupName;
-      private string IssServerName;
+      private string IisServerName;
       private bool   GroupNameFound;
 
-        public ISSConfig()
+        public IISConfig()
         {
           WebSites=new ArrayList();
           WebDirectory=new ArrayList();
@@ -47,20 +47,20 @@ namespace WebConnectDbSetup
             CopyOfFiles.Add(InstallFiles[i]);
           GroupName="";
           GroupNameFound=false;
-          IssServerName="";
+          IisServerName="";
           WebDB=WebConnectDatabase.GetDataBaseInstance();
         }
 
         public void DoIt()
         {
-          // The order matters. TraverseISS fills WebSites and IssServerName. GetDirectory needs
-          // WebSites, and SearchFilesInDirectory needs each site's Path. TraverseISS2 only logs.
-          TraverseISS();
+          // The order matters. TraverseIIS fills WebSites and IisServerName. GetDirectory needs
+          // WebSites, and SearchFilesInDirectory needs each site's Path. LogWebSiteSettings only logs.
+          TraverseIIS();
           GetDirectory();
           SearchFilesInDirectory();
-          TraverseISS2();
+          LogWebSiteSettings();
           // Anything left here was neither allowed already nor found under the chosen site, and
-          // UpdateISS will then refuse to run.
+          // UpdateIIS will then refuse to run.
           if (InstallFiles.Count >0)
           {
             WebConnectDatabase.MyDebug("ERROR - Could not find all file, that need to be configured in ISS");
@@ -69,7 +69,7 @@ namespace WebConnectDbSetup
 
         /// <summary>
         /// Diagnostic dump of the server and its sites to the debug log. With TestNo 1 it also
-        /// removes a leading "login.srf," from DefaultDoc, which undoes UpdateISS.
+        /// removes a leading "login.srf," from DefaultDoc, which undoes UpdateIIS.
         /// </summary>
         public void Test(int TestNo)
         {
@@ -83,7 +83,7 @@ namespace WebConnectDbSetup
             {
               path="localhost";           // Gets the node name 
               path=@"IIS://" + path + @"/W3SVC";
-              IssServerName=path;
+              IisServerName=path;
               rootEntry = new DirectoryEntry(path);
               WebConnectDatabase.MyDebug("Name            : "+rootEntry.Name.ToString());
               WebConnectDatabase.MyDebug("SchemaClassName : "+rootEntry.SchemaClassName);
@@ -210,7 +210,7 @@ namespace WebConnectDbSetup
 
         }
 
-        public bool UpdateISS()
+        public bool UpdateIIS()
         {
           bool result=true;
           bool yesBool=true;
@@ -299,11 +299,11 @@ namespace WebConnectDbSetup
           }
 
 
-// -----------------------------    Server . ISS maintenance   
+// -----------------------------    Server . IIS maintenance   
           try
           {
             PropertyValueCollection objPropertyValCollection;
-            DirectoryEntry entry = new DirectoryEntry(IssServerName);
+            DirectoryEntry entry = new DirectoryEntry(IisServerName);
 
             // A dependency is added only when no existing extension entry supplied a group.
             // GroupName then becomes "CalterixCM,CalteRix Connection Manager", which supplies the
@@ -383,7 +383,7 @@ namespace WebConnectDbSetup
           return result;
         }
 
-        private void TraverseISS()
+        private void TraverseIIS()
         {
           bool yesBool=true;
           try
@@ -393,7 +393,7 @@ namespace WebConnectDbSetup
             {
               string path="localhost";           // Gets the node name 
               path=@"IIS://" + path + @"/W3SVC";
-              IssServerName=path;
+              IisServerName=path;
               DirectoryEntry rootEntry = new DirectoryEntry(path);
               WebConnectDatabase.MyDebug("Name            : "+rootEntry.Name.ToString());
               WebConnectDatabase.MyDebug("SchemaClassName : "+rootEntry.SchemaClassName);
@@ -425,7 +425,7 @@ namespace WebConnectDbSetup
                       // match "...\CATALOG.DLL,".
                       if (source2.Contains(@"\"+source1.ToUpper()+"," ))
                       {
-                        // Files that are already allowed are dropped, so UpdateISS does not add
+                        // Files that are already allowed are dropped, so UpdateIIS does not add
                         // them again. Prohibited files ("0") stay in InstallFiles and are also
                         // queued in RemoveProhibitFlag, so the old entry is removed before an
                         // allowed one is added.
@@ -481,7 +481,7 @@ namespace WebConnectDbSetup
         /// <summary>
         /// Logging only. It reads value 0 on every pass and changes no state.
         /// </summary>
-        private void TraverseISS2()
+        private void LogWebSiteSettings()
         {
           for (int i =0 ; i < WebSites.Count ; i++)
           {
@@ -590,7 +590,7 @@ namespace WebConnectDbSetup
             if (CentralFiles.Count!=0)
             {
               WebConnectDatabase.MyDebug("SearchFilesInDirectory - NOT in: "+path);
-              // Dropped sites are also skipped by the DefaultDoc update in UpdateISS.
+              // Dropped sites are also skipped by the DefaultDoc update in UpdateIIS.
               WebSites.RemoveAt(i);
             }
           }
