@@ -76,7 +76,7 @@ namespace WebConnectDbSetup
           bool yesBool=true;
           DirectoryEntry rootEntry;
           string path;
-          PropertyValueCollection objPropertyValCollecti;
+          PropertyValueCollection objPropertyValCollection;
           try
           {
             for (int i =0 ; i <1 ;i++)
@@ -93,26 +93,26 @@ namespace WebConnectDbSetup
               foreach (DictionaryEntry keyset in rootEntry.Properties)
               {
                 WebConnectDatabase.MyDebug("Main Key:"+keyset.Key.ToString());
-                objPropertyValCollecti =(PropertyValueCollection) keyset.Value;
-                for (int cc=0 ; cc < objPropertyValCollecti.Count ; cc++)
+                objPropertyValCollection =(PropertyValueCollection) keyset.Value;
+                for (int cc=0 ; cc < objPropertyValCollection.Count ; cc++)
                 {
-                  WebConnectDatabase.MyDebug("  - "+objPropertyValCollecti[cc].ToString());
+                  WebConnectDatabase.MyDebug("  - "+objPropertyValCollection[cc].ToString());
                 }
                 if ((keyset.Key.ToString().CompareTo("DefaultDoc")==0) && (TestNo==1))
                 {
-                  objPropertyValCollecti=(PropertyValueCollection) keyset.Value;
-                  for (int cc=0 ; cc < objPropertyValCollecti.Count ; cc++)
+                  objPropertyValCollection=(PropertyValueCollection) keyset.Value;
+                  for (int cc=0 ; cc < objPropertyValCollection.Count ; cc++)
                   {
-                    WebConnectDatabase.MyDebug("DefaultDoc #1- "+objPropertyValCollecti[cc].ToString());
-                    string tmp=objPropertyValCollecti[cc].ToString();
+                    WebConnectDatabase.MyDebug("DefaultDoc #1- "+objPropertyValCollection[cc].ToString());
+                    string tmp=objPropertyValCollection[cc].ToString();
                     if (tmp.StartsWith("login.srf",StringComparison.OrdinalIgnoreCase)==yesBool)
                     {
                       // Strips the 10 characters of "login.srf,". For example,
                       // "login.srf,Default.htm" becomes "Default.htm". A value of exactly
                       // "login.srf" throws here, and the outer catch ends the whole dump.
                       tmp=tmp.Substring(10);
-                      objPropertyValCollecti.RemoveAt(cc);
-                      objPropertyValCollecti.Insert(cc,tmp);
+                      objPropertyValCollection.RemoveAt(cc);
+                      objPropertyValCollection.Insert(cc,tmp);
                       WebConnectDatabase.MyDebug("Change DefaultDoc #1:"+tmp);
                       rootEntry.CommitChanges();
                     }
@@ -152,20 +152,20 @@ namespace WebConnectDbSetup
                         foreach (DictionaryEntry keyset in child3.Properties)
                         {
                           WebConnectDatabase.MyDebug("% Key :"+keyset.Key.ToString());
-                          objPropertyValCollecti =(PropertyValueCollection) keyset.Value;
-                          for (int cc=0 ; cc < objPropertyValCollecti.Count ; cc++)
+                          objPropertyValCollection =(PropertyValueCollection) keyset.Value;
+                          for (int cc=0 ; cc < objPropertyValCollection.Count ; cc++)
                           {
-                            WebConnectDatabase.MyDebug("  - "+objPropertyValCollecti[cc].ToString());
+                            WebConnectDatabase.MyDebug("  - "+objPropertyValCollection[cc].ToString());
                           }
                         }
                       }           
                       foreach (DictionaryEntry keyset in child2.Properties)
                       {
                         WebConnectDatabase.MyDebug("$ Key:"+keyset.Key.ToString());
-                        objPropertyValCollecti =(PropertyValueCollection) keyset.Value;
-                        for (int cc=0 ; cc < objPropertyValCollecti.Count ; cc++)
+                        objPropertyValCollection =(PropertyValueCollection) keyset.Value;
+                        for (int cc=0 ; cc < objPropertyValCollection.Count ; cc++)
                         {
-                          WebConnectDatabase.MyDebug("  - "+objPropertyValCollecti[cc].ToString());
+                          WebConnectDatabase.MyDebug("  - "+objPropertyValCollection[cc].ToString());
                         }
                       }
                     }
@@ -174,26 +174,26 @@ namespace WebConnectDbSetup
                   foreach (DictionaryEntry keyset in child.Properties)
                   {
                     WebConnectDatabase.MyDebug("# Key:"+keyset.Key.ToString());
-                    objPropertyValCollecti =(PropertyValueCollection) keyset.Value;
-                    for (int cc=0 ; cc < objPropertyValCollecti.Count ; cc++)
+                    objPropertyValCollection =(PropertyValueCollection) keyset.Value;
+                    for (int cc=0 ; cc < objPropertyValCollection.Count ; cc++)
                     {
-                      WebConnectDatabase.MyDebug("  - "+objPropertyValCollecti[cc].ToString());
+                      WebConnectDatabase.MyDebug("  - "+objPropertyValCollection[cc].ToString());
                     }
                     if ((keyset.Key.ToString().CompareTo("DefaultDoc")==0) && (TestNo==1))
                     {
-                      objPropertyValCollecti=(PropertyValueCollection) keyset.Value;
-                      int Count8=objPropertyValCollecti.Count;
+                      objPropertyValCollection=(PropertyValueCollection) keyset.Value;
+                      int Count8=objPropertyValCollection.Count;
                       for (int cc=0 ; cc < Count8 ; cc++)
                       {
-                        WebConnectDatabase.MyDebug("DefaultDoc #2 - "+objPropertyValCollecti[cc].ToString());
-                        string tmp=objPropertyValCollecti[cc].ToString();
+                        WebConnectDatabase.MyDebug("DefaultDoc #2 - "+objPropertyValCollection[cc].ToString());
+                        string tmp=objPropertyValCollection[cc].ToString();
                         if (tmp.StartsWith("login.srf",StringComparison.OrdinalIgnoreCase)==yesBool)
                         {
                           tmp=tmp.Substring(10);
                           // Removes the old value before inserting the stripped one at index 0.
                           // Count8 is read once before the loop.
-                          objPropertyValCollecti.RemoveAt(cc);
-                          objPropertyValCollecti.Insert(0,tmp);
+                          objPropertyValCollection.RemoveAt(cc);
+                          objPropertyValCollection.Insert(0,tmp);
                           WebConnectDatabase.MyDebug("Change DefaultDoc #2:"+tmp);
                           child.CommitChanges();
                         }
