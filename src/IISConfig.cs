@@ -73,7 +73,6 @@ namespace WebConnectDbSetup
         /// </summary>
         public void Test(int TestNo)
         {
-          bool yesBool=true;
           DirectoryEntry rootEntry;
           string path;
           PropertyValueCollection objPropertyValCollection;
@@ -105,7 +104,7 @@ namespace WebConnectDbSetup
                   {
                     WebConnectDatabase.MyDebug("DefaultDoc #1- "+objPropertyValCollection[cc].ToString());
                     string tmp=objPropertyValCollection[cc].ToString();
-                    if (tmp.StartsWith("login.srf",StringComparison.OrdinalIgnoreCase)==yesBool)
+                    if (tmp.StartsWith("login.srf",StringComparison.OrdinalIgnoreCase))
                     {
                       // Strips the 10 characters of "login.srf,". For example,
                       // "login.srf,Default.htm" becomes "Default.htm". A value of exactly
@@ -187,7 +186,7 @@ namespace WebConnectDbSetup
                       {
                         WebConnectDatabase.MyDebug("DefaultDoc #2 - "+objPropertyValCollection[cc].ToString());
                         string tmp=objPropertyValCollection[cc].ToString();
-                        if (tmp.StartsWith("login.srf",StringComparison.OrdinalIgnoreCase)==yesBool)
+                        if (tmp.StartsWith("login.srf",StringComparison.OrdinalIgnoreCase))
                         {
                           tmp=tmp.Substring(10);
                           // Removes the old value before inserting the stripped one at index 0.
@@ -213,7 +212,6 @@ namespace WebConnectDbSetup
         public bool UpdateIIS()
         {
           bool result=true;
-          bool yesBool=true;
           // Makes no change unless every file is either already allowed or has a located path.
           if (InstallFiles.Count >0)
           {
@@ -385,7 +383,6 @@ namespace WebConnectDbSetup
 
         private void TraverseIIS()
         {
-          bool yesBool=true;
           try
           {
             // Runs once, against the local server only.
@@ -429,12 +426,12 @@ namespace WebConnectDbSetup
                         // them again. Prohibited files ("0") stay in InstallFiles and are also
                         // queued in RemoveProhibitFlag, so the old entry is removed before an
                         // allowed one is added.
-                        if (source.StartsWith("1")==yesBool)
+                        if (source.StartsWith("1"))
                         {
                           WebConnectDatabase.MyDebug("File is configured:"+source1);
                           InstallFiles.RemoveAt(ccc);
                         }
-                        if (source.StartsWith("0")==yesBool)
+                        if (source.StartsWith("0"))
                         {
                           RemoveProhibitFlag.Add(source1);
                         }

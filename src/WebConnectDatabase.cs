@@ -325,7 +325,6 @@ public partial class WebConnectDatabase
     // Write ConnectString.
     public static bool WriteConnectString(String ConnStr)
     {
-        bool bDEL = true;
 
         String folderCommon = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
@@ -335,7 +334,7 @@ public partial class WebConnectDatabase
         // Deleting and recreating the file drops any access rule added by AddIUSRRightsToFolder,
         // and the new file gets only inherited rights. Those rights have to be added again after
         // each write. The config folder must already exist.
-        if (File.Exists(NewFile) == bDEL)
+        if (File.Exists(NewFile))
             File.Delete(NewFile);
 
         FileStream FS1 = new FileStream(NewFile, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
@@ -501,7 +500,6 @@ public partial class WebConnectDatabase
         // appended to and never cleared here; call ClearSetting first to start fresh. Queue order
         // is execution order, so tables and columns come before the indexes, keys, rows and
         // procedures that use them.
-        bool bTRUE = true;
         String AdminPassword = "<ADMIN_PASSWORD_HASH>";
         String NodPassword = "<NOD_PASSWORD_HASH>";
         String TrialPassword = "<TRIAL_PASSWORD_HASH>";
@@ -646,7 +644,7 @@ public partial class WebConnectDatabase
             // Pref_Protocol, compared upper-cased; any other protocol leaves both NULL. The UPDATE
             // must stay ahead of the DROP. The ADDs for TCP_Port and HTTP_Port above must also run
             // first, because this UPDATE writes those columns.
-            if (CheckFieldExists("Connection_Servers", "Port", 0) == bTRUE)
+            if (CheckFieldExists("Connection_Servers", "Port", 0))
             {
                 AddSql("UPDATE Connection_SERVERS\n" +
                     "SET\t   HTTP_Port = CASE UPPER(Pref_Protocol) WHEN 'HTTP' THEN Port\n" +
@@ -1166,7 +1164,7 @@ public partial class WebConnectDatabase
             // On a database that still has the older 'Default Admin' user, type-1 accounts are
             // turned into domain admins (type 2). This UPDATE is queued before the insert below,
             // so it runs before the new type-1 admin exists and does not touch it.
-            if (CheckRowExists("Select First_Name from User_Information where First_Name = 'Default Admin'") == bTRUE)
+            if (CheckRowExists("Select First_Name from User_Information where First_Name = 'Default Admin'"))
                 AddSql("UPDATE Accounts set Initial_URI = 'domainadmin.srf?status=1', Account_Type = 2 where Account_Type = 1\n");
 
             // @@IDENTITY is read right after each insert whose ID is needed, before the next
@@ -1282,7 +1280,7 @@ public partial class WebConnectDatabase
                 "   VALUES ('admin', '" + AdminPassword + "', 0, 2, N' ', @Admin_ID, 1, 1, 'domainadmin.srf?status=1', 'login.srf', 1)\n" +
                 "COMMIT TRANSACTION\n");
         }
-        else if (CheckRowExists("Select Bye_URI from Accounts where Bye_URI = 'default.htm'") == bTRUE)
+        else if (CheckRowExists("Select Bye_URI from Accounts where Bye_URI = 'default.htm'"))
         {
             AddSql("UPDATE Accounts set Bye_URI = 'login.srf' where Bye_URI = 'default.htm'\n");
         }
@@ -1301,7 +1299,7 @@ public partial class WebConnectDatabase
                 "   VALUES ('trial', '" + TrialPassword + "', 0, 3, N' ', @User_ID, 1, 1, 'webconnect.srf?status=1', 'login.srf', 1)\n" +
                 "COMMIT TRANSACTION\n");
         }
-        else if (CheckRowExists("Select Bye_URI from Accounts where Bye_URI = 'default.htm'") == bTRUE)
+        else if (CheckRowExists("Select Bye_URI from Accounts where Bye_URI = 'default.htm'"))
         {
             AddSql("UPDATE Accounts set Bye_URI = 'login.srf' where Bye_URI = 'default.htm'\n");
         }
@@ -1337,7 +1335,7 @@ public partial class WebConnectDatabase
                 "COMMIT TRANSACTION\n");
         }
 
-        if (CheckRowExists("SELECT ID from Connection_Servers where IP_Address = '' or IP_Address is null") == bTRUE)
+        if (CheckRowExists("SELECT ID from Connection_Servers where IP_Address = '' or IP_Address is null"))
             AddSql("DELETE from Connection_Servers \n     where IP_Address = '' or IP_Address is null");
 
         if (!CheckRowExists("Select Qualifier from Qualifiers where Qualifier = 'HST'"))
@@ -2674,7 +2672,6 @@ DEALLOCATE domainsCursor;
     {
         int i;
         CWebLang item;
-        bool bTRUE = true;
         String ID;
 
         // Keys have the form "<form>_<key>" and are matched case-sensitively. The first match
@@ -2685,7 +2682,7 @@ DEALLOCATE domainsCursor;
         while (i < myLanguage.Count)
         {
             item = (CWebLang)myLanguage[i];
-            if (item.Key.Equals(ID) == bTRUE)
+            if (item.Key.Equals(ID))
             {
                 Value = item.Value;
                 return true;
@@ -2708,7 +2705,6 @@ DEALLOCATE domainsCursor;
     /// </summary>
     public bool SetInitialCatalog(String NewInitialCatalog)
     {
-        bool bTRUE = true;
 
         Debug.WriteLine(">>SetInitialCatalog");
 
@@ -2762,14 +2758,14 @@ DEALLOCATE domainsCursor;
             // The UDL file is rewritten only when the catalog name changes.
             WriteConnectString(ConnectString);
         }
-        else if (CheckTableExists("Accounts") == bTRUE || String.Compare(LastDBName.ToLower(), NewInitialCatalog.ToLower()) == 0)
+        else if (CheckTableExists("Accounts") || String.Compare(LastDBName.ToLower(), NewInitialCatalog.ToLower()) == 0)
         {
             Debug.WriteLine("Create Database not necessary");
             bCreateDB = false;
         }
 
         //Try to connect
-        if (TryToConnectDB(gDbConn, true) == bTRUE)
+        if (TryToConnectDB(gDbConn, true))
             return true;
 
 
@@ -2786,7 +2782,7 @@ DEALLOCATE domainsCursor;
 
             Debug.WriteLine(" -Try-2:" + SaveOldConnectString);
 
-            if (TryToConnectDB(gDbConn, true) == bTRUE && bCreateDB == bTRUE)
+            if (TryToConnectDB(gDbConn, true) && bCreateDB)
             {
                 // Double quotes delimit the name and are doubled inside it, so a"b becomes "a""b".
                 // On this path a failed CREATE is only logged, and the final connect below decides
@@ -2815,7 +2811,7 @@ DEALLOCATE domainsCursor;
 
             Debug.WriteLine(" -Try-4:" + ConnectString);
 
-            if (TryToConnectDB(gDbConn, true) == bTRUE && bCreateDB == bTRUE)
+            if (TryToConnectDB(gDbConn, true) && bCreateDB)
             {
                 // On this path a failed CREATE returns false at once.
                 Sql = "Create Database \"" + NewInitialCatalog.Replace("\"", "\"\"") + "\"";
@@ -2836,7 +2832,7 @@ DEALLOCATE domainsCursor;
         Debug.WriteLine(" -Try-5:" + NewConnStr);
 
         //Try to connect
-        return TryToConnectDB(gDbConn, true) == bTRUE;
+        return TryToConnectDB(gDbConn, true);
 
     }
 
@@ -2975,11 +2971,10 @@ DEALLOCATE domainsCursor;
     /// </summary>
     public bool SetDBVersionExtendedProperty(String Version)
     {
-        bool bTRUE = true;
         String Sql;
 
         bool r = ExecuteSQLString("IF  EXISTS (SELECT * FROM fn_listextendedproperty(N'Version', default, default, default, default, default, default)) \n" +
-            " exec sp_dropextendedproperty N'Version'") & bTRUE;
+            " exec sp_dropextendedproperty N'Version'");
 
         Sql = "exec sp_addextendedproperty N'Version', '" + SqlLiteral(Version) + "'";
 
@@ -2993,7 +2988,6 @@ DEALLOCATE domainsCursor;
     /// </summary>
     public String GetDBVersionExtendedProperty()
     {
-        bool bDEBUG = true;
 
         OleDbCommand cmd = new OleDbCommand();
         OleDbDataReader DataReader = null;
@@ -3017,7 +3011,7 @@ DEALLOCATE domainsCursor;
             try
             {
                 DataReader = cmdDB.ExecuteReader();
-                if ((DataReader.Read()) == bDEBUG)
+                if (DataReader.Read())
                 {
                     string st = DataReader[3].ToString();
 
@@ -3298,7 +3292,6 @@ DEALLOCATE domainsCursor;
         // True when the query returns at least one row. No connection or an OLE DB error gives
         // false, so a failing check, such as no read access to msdb, makes ReadDatabaseConfig
         // queue the insert or job anyway.
-        bool bDEBUG = true;
 
         OleDbCommand cmd = new OleDbCommand();
         OleDbDataReader DataReader = null;
@@ -3320,7 +3313,7 @@ DEALLOCATE domainsCursor;
                 cmdDB.Connection = this.gDbConn;
 
                 DataReader = cmdDB.ExecuteReader();
-                if ((DataReader.Read()) == bDEBUG)
+                if (DataReader.Read())
                 {
                     WebConnectDatabase.MyDebug("Row found");
                     bFound = true;
