@@ -86,8 +86,7 @@ namespace WebConnectDbSetup
               rootEntry = new DirectoryEntry(path);
               WebConnectDatabase.MyDebug("Name            : "+rootEntry.Name.ToString());
               WebConnectDatabase.MyDebug("SchemaClassName : "+rootEntry.SchemaClassName);
-              int Count=rootEntry.Properties.Count;
-              WebConnectDatabase.MyDebug("Count           : "+Count.ToString());
+              WebConnectDatabase.MyDebug("Count           : "+rootEntry.Properties.Count.ToString());
               
               foreach (DictionaryEntry keyset in rootEntry.Properties)
               {
@@ -125,8 +124,7 @@ namespace WebConnectDbSetup
                   WebConnectDatabase.MyDebug("Name            : "+child.Name);
                   WebConnectDatabase.MyDebug("SchemaClassName : "+child.SchemaClassName);
                   WebConnectDatabase.MyDebug("UserName        : "+child.Username);
-                  int Count2=child.Properties.Count;
-                  WebConnectDatabase.MyDebug("Count           : "+Count2.ToString());
+                  WebConnectDatabase.MyDebug("Count           : "+child.Properties.Count.ToString());
                   
                   if (child.SchemaClassName=="IIsWebServer")
                   {
@@ -136,8 +134,7 @@ namespace WebConnectDbSetup
                       WebConnectDatabase.MyDebug("$Name            : "+child2.Name);
                       WebConnectDatabase.MyDebug("$SchemaClassName : "+child2.SchemaClassName);
                       WebConnectDatabase.MyDebug("$UserName        : "+child2.Username);
-                      int Count3=child2.Properties.Count;
-                      WebConnectDatabase.MyDebug("$Count           : "+Count3.ToString());
+                      WebConnectDatabase.MyDebug("$Count           : "+child2.Properties.Count.ToString());
                       
                       foreach (DirectoryEntry child3 in child2.Children)
                       {
@@ -145,8 +142,7 @@ namespace WebConnectDbSetup
                         WebConnectDatabase.MyDebug("%Name            : "+child3.Name);
                         WebConnectDatabase.MyDebug("%SchemaClassName : "+child3.SchemaClassName);
                         WebConnectDatabase.MyDebug("%UserName        : "+child3.Username);
-                        int Count4=child3.Properties.Count;
-                        WebConnectDatabase.MyDebug("%Count           : "+Count4.ToString());
+                        WebConnectDatabase.MyDebug("%Count           : "+child3.Properties.Count.ToString());
                                   
                         foreach (DictionaryEntry keyset in child3.Properties)
                         {
@@ -394,8 +390,7 @@ namespace WebConnectDbSetup
               DirectoryEntry rootEntry = new DirectoryEntry(path);
               WebConnectDatabase.MyDebug("Name            : "+rootEntry.Name.ToString());
               WebConnectDatabase.MyDebug("SchemaClassName : "+rootEntry.SchemaClassName);
-              int Count=rootEntry.Properties.Count;
-              WebConnectDatabase.MyDebug("Count           : "+Count.ToString());
+              WebConnectDatabase.MyDebug("Count           : "+rootEntry.Properties.Count.ToString());
               
               foreach (DictionaryEntry keyset in rootEntry.Properties)
               {
@@ -599,9 +594,8 @@ namespace WebConnectDbSetup
           // Only the first qualifying site is used to locate the files that still need
           // registering.
           WebSiteInfo wsi=(WebSiteInfo)WebSites[0];
-          String path1=wsi.Path;
-          path=path1;
-          WebConnectDatabase.MyDebug("SearchFilesInDirectory - Found: "+wsi.WebSite+", "+path1);
+          path=wsi.Path;
+          WebConnectDatabase.MyDebug("SearchFilesInDirectory - Found: "+wsi.WebSite+", "+path);
 
           for (x=InstallFiles.Count-1 ; x >= 0 ; x--)
           {

@@ -402,7 +402,6 @@ public partial class WebConnectDatabase
         System.Array aryInsts = null;
         System.Collections.IEnumerator aryEnum = null;
         String strInst = null;
-        Exception Ex = null;
 
         String CurrentComputer = Environment.GetEnvironmentVariable("COMPUTERNAME");
 
@@ -471,8 +470,7 @@ public partial class WebConnectDatabase
         }
         catch (Exception ex)
         {
-            Ex = ex;
-            Debug.WriteLine("TryDefaultConnect - Failed:" + Ex.Message);
+            Debug.WriteLine("TryDefaultConnect - Failed:" + ex.Message);
         }
 
         return false;
@@ -2433,9 +2431,8 @@ DEALLOCATE domainsCursor;
     /// </summary>
     public bool ExecuteSQLString(String NewSql)
     {
-        using (OleDbCommand cmd = new OleDbCommand())
+        using (OleDbCommand cmdDB = new OleDbCommand())
         {
-            OleDbCommand cmdDB = cmd;
             Debug.WriteLine("ExecuteSQLString: " + NewSql);
             try
             {
@@ -2443,19 +2440,17 @@ DEALLOCATE domainsCursor;
                 cmdDB.CommandText = NewSql;
                 cmdDB.CommandTimeout = 600;
 
-                OleDbTransaction tmpTran = gDbTrans;
-                if (tmpTran != null && tmpTran.Connection != null)
+                if (gDbTrans != null && gDbTrans.Connection != null)
                     cmdDB.Transaction = gDbTrans;
 
-                int count = cmdDB.ExecuteNonQuery();
+                cmdDB.ExecuteNonQuery();
             }
             catch (OleDbException ex)
             {
                 this.SqlErrors.Add("############");
                 this.SqlErrors.Add(NewSql);
                 this.SqlErrors.Add(ex.Source);
-                int errorCode = ex.ErrorCode;
-                this.SqlErrors.Add("ExecuteNonQuery error:(" + errorCode.ToString() + ") " + ex.Message);
+                this.SqlErrors.Add("ExecuteNonQuery error:(" + ex.ErrorCode.ToString() + ") " + ex.Message);
                 Debug.WriteLine("Error:" + ex.Message);
                 return false;
             }
@@ -2989,10 +2984,9 @@ DEALLOCATE domainsCursor;
     public String GetDBVersionExtendedProperty()
     {
 
-        OleDbCommand cmd = new OleDbCommand();
         OleDbDataReader DataReader = null;
 
-        using (OleDbCommand cmdDB = cmd)
+        using (OleDbCommand cmdDB = new OleDbCommand())
         {
             if (gDbConn.State != System.Data.ConnectionState.Open)
             {
@@ -3004,8 +2998,7 @@ DEALLOCATE domainsCursor;
 
             cmdDB.CommandText = "SELECT * FROM fn_listextendedproperty(N'Version', default, default, default, default, default, default)";
 
-            OleDbTransaction tmpTran = gDbTrans;
-            if (tmpTran != null && tmpTran.Connection != null)
+            if (gDbTrans != null && gDbTrans.Connection != null)
                 cmdDB.Transaction = gDbTrans;
 
             try
@@ -3013,13 +3006,11 @@ DEALLOCATE domainsCursor;
                 DataReader = cmdDB.ExecuteReader();
                 if (DataReader.Read())
                 {
-                    string st = DataReader[3].ToString();
+                    string Version = DataReader[3].ToString();
 
                     DataReader.Close();
 
-                    String Result = st;
-
-                    return Result;
+                    return Version;
                 }
             }
             catch (OleDbException ex)
@@ -3131,8 +3122,6 @@ DEALLOCATE domainsCursor;
         Debug.WriteLine("CheckTableExists:" + TableName);
 
         DataTable OleDbSchemaTable = null;
-        OleDbException OleDbEx = null;
-        Exception Ex = null;
 
         String TableNameCheck = null;
         try
@@ -3153,14 +3142,12 @@ DEALLOCATE domainsCursor;
         }
         catch (OleDbException ex)
         {
-            OleDbEx = ex;
-            Debug.WriteLine("Error on Open: " + OleDbEx.Message);
+            Debug.WriteLine("Error on Open: " + ex.Message);
             return false;
         }
         catch (Exception ex)
         {
-            Ex = ex;
-            Debug.WriteLine("Error on Open: " + Ex.Message);
+            Debug.WriteLine("Error on Open: " + ex.Message);
             return false;
         }
 
@@ -3293,12 +3280,11 @@ DEALLOCATE domainsCursor;
         // false, so a failing check, such as no read access to msdb, makes ReadDatabaseConfig
         // queue the insert or job anyway.
 
-        OleDbCommand cmd = new OleDbCommand();
         OleDbDataReader DataReader = null;
 
         bool bFound = false;
 
-        using (OleDbCommand cmdDB = cmd)
+        using (OleDbCommand cmdDB = new OleDbCommand())
         {
             if (gDbConn.State != System.Data.ConnectionState.Open)
             {
