@@ -177,8 +177,8 @@ namespace WebConnectDbSetup
                     if ((keyset.Key.ToString().CompareTo("DefaultDoc")==0) && (TestNo==1))
                     {
                       objPropertyValCollection=(PropertyValueCollection) keyset.Value;
-                      int Count8=objPropertyValCollection.Count;
-                      for (int cc=0 ; cc < Count8 ; cc++)
+                      int ValueCount=objPropertyValCollection.Count;
+                      for (int cc=0 ; cc < ValueCount ; cc++)
                       {
                         WebConnectDatabase.MyDebug("DefaultDoc #2 - "+objPropertyValCollection[cc].ToString());
                         string tmp=objPropertyValCollection[cc].ToString();
@@ -186,7 +186,7 @@ namespace WebConnectDbSetup
                         {
                           tmp=tmp.Substring(10);
                           // Removes the old value before inserting the stripped one at index 0.
-                          // Count8 is read once before the loop.
+                          // ValueCount is read once before the loop.
                           objPropertyValCollection.RemoveAt(cc);
                           objPropertyValCollection.Insert(0,tmp);
                           WebConnectDatabase.MyDebug("Change DefaultDoc #2:"+tmp);

@@ -2846,7 +2846,7 @@ DEALLOCATE domainsCursor;
         Debug.WriteLine(sqlDropLogin);
         SqlArray.Add(sqlDropLogin);
 
-        String xDATABASE_NAME = ConnStrGetInitialCatalog(ConnectString);
+        String CurrentCatalog = ConnStrGetInitialCatalog(ConnectString);
 
         //Create login
         string sqlCreateLogin = "CREATE LOGIN [" + UserId + "]";
@@ -2860,7 +2860,7 @@ DEALLOCATE domainsCursor;
 
         // The default database is the catalog of the current ConnectString, not a parameter.
         sqlCreateLogin = sqlCreateLogin + sqlPasswordPart +
-            "DEFAULT_DATABASE=[" + SqlName(xDATABASE_NAME) + "], DEFAULT_LANGUAGE=[us_english]";
+            "DEFAULT_DATABASE=[" + SqlName(CurrentCatalog) + "], DEFAULT_LANGUAGE=[us_english]";
         Debug.WriteLine(sqlCreateLogin);
         SqlArray.Add(sqlCreateLogin);
 
@@ -2944,12 +2944,12 @@ DEALLOCATE domainsCursor;
         }
 
         // if not UseIntegratedSecurity
-        string x1 = WebConnectDatabase.ConnStrGetDataSource(ConnectString);
-        string x2 = WebConnectDatabase.ConnStrGetInitialCatalog(ConnectString);
+        string DataSourceName = WebConnectDatabase.ConnStrGetDataSource(ConnectString);
+        string CatalogName = WebConnectDatabase.ConnStrGetInitialCatalog(ConnectString);
         // With a SQL login, user and password are stored in the UDL file (Persist Security
         // Info=True).
-        new_conn_str = "Provider=SQLOLEDB;Password=" + Password + ";Persist Security Info=True;User ID=" + UserName + ";Initial Catalog=" + x2 +
-            ";Data Source=" + x1;
+        new_conn_str = "Provider=SQLOLEDB;Password=" + Password + ";Persist Security Info=True;User ID=" + UserName + ";Initial Catalog=" + CatalogName +
+            ";Data Source=" + DataSourceName;
 
         res = WebConnectDatabase.WriteConnectString(new_conn_str);
         if (res)
