@@ -1,14 +1,3 @@
-using System.Windows.Forms;
-using System.ServiceProcess;
-using System.DirectoryServices;
-using System.Security;
-using System.Security.Principal;
-using Microsoft.Win32;
-using System.Web.Services;
-using WebConnectDbSetup.Dialogs;
-using System.Management;
-using ADODB;
-
 namespace WebConnectDbSetup
 {
     public class PasswordIDPair

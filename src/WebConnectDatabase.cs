@@ -5,7 +5,6 @@ using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
-using System.Management;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using Microsoft.Win32;
