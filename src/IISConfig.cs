@@ -84,7 +84,7 @@ namespace WebConnectDbSetup
               path=@"IIS://" + path + @"/W3SVC";
               IisServerName=path;
               rootEntry = new DirectoryEntry(path);
-              WebConnectDatabase.MyDebug("Name            : "+rootEntry.Name.ToString());
+              WebConnectDatabase.MyDebug("Name            : "+rootEntry.Name);
               WebConnectDatabase.MyDebug("SchemaClassName : "+rootEntry.SchemaClassName);
               WebConnectDatabase.MyDebug("Count           : "+rootEntry.Properties.Count.ToString());
               
@@ -229,16 +229,16 @@ namespace WebConnectDbSetup
                 // These are case-sensitive substring tests on the names of the stock IIS virtual
                 // directories, which are left untouched. Only the children of ROOT are edited
                 // here, not ROOT itself.
-                if ((!entry1.Name.ToString().Contains("localstart.asp")) &&
-                    (!entry1.Name.ToString().Contains("IISHelp")) &&   
-                    (!entry1.Name.ToString().Contains("iisadmin")) &&   
-                    (!entry1.Name.ToString().Contains("Printers")) &&   
-                    (!entry1.Name.ToString().Contains("VirtualServer")) &&   
-                    (!entry1.Name.ToString().Contains("aspnet_client")) )
+                if ((!entry1.Name.Contains("localstart.asp")) &&
+                    (!entry1.Name.Contains("IISHelp")) &&   
+                    (!entry1.Name.Contains("iisadmin")) &&   
+                    (!entry1.Name.Contains("Printers")) &&   
+                    (!entry1.Name.Contains("VirtualServer")) &&   
+                    (!entry1.Name.Contains("aspnet_client")) )
                 {
 
                   WebConnectDatabase.MyDebug("-------------------------------------");
-                  WebConnectDatabase.MyDebug("Name            : "+entry1.Name.ToString());
+                  WebConnectDatabase.MyDebug("Name            : "+entry1.Name);
                   WebConnectDatabase.MyDebug("SchemaClassName : "+entry1.SchemaClassName);
               
                   foreach (DictionaryEntry dEntry in entry1.Properties)
@@ -388,7 +388,7 @@ namespace WebConnectDbSetup
               path=@"IIS://" + path + @"/W3SVC";
               IisServerName=path;
               DirectoryEntry rootEntry = new DirectoryEntry(path);
-              WebConnectDatabase.MyDebug("Name            : "+rootEntry.Name.ToString());
+              WebConnectDatabase.MyDebug("Name            : "+rootEntry.Name);
               WebConnectDatabase.MyDebug("SchemaClassName : "+rootEntry.SchemaClassName);
               WebConnectDatabase.MyDebug("Count           : "+rootEntry.Properties.Count.ToString());
               

@@ -65,7 +65,7 @@ public partial class WebConnectDatabase
     }
 
 
-    //'Connection string parse functions
+    //Connection string parse functions
     public static bool ConnStrUseIntegratedSecurity(String ConnString)
     {
         // Exact, case-sensitive text match; other spellings or spacing of the same setting do not
@@ -310,7 +310,7 @@ public partial class WebConnectDatabase
             return false;
         }
 
-        //'Return True on successfully connection
+        //Return True on successfully connection
         if (MyConn.State == System.Data.ConnectionState.Open)
         {
             System.Diagnostics.Debug.WriteLine("Connect Success");
@@ -2519,7 +2519,7 @@ DEALLOCATE domainsCursor;
         try
         {
             machine = new DirectoryEntry(entPath);
-            WebConnectDatabase.MyDebug(machine.Name.ToString());
+            WebConnectDatabase.MyDebug(machine.Name);
 
             en = machine.Children.GetEnumerator();
             while (en.MoveNext())
@@ -2771,7 +2771,7 @@ DEALLOCATE domainsCursor;
         // -only if a database is not existing
         if (bOpened == true)
         {
-            //'Restore Old connection
+            //Restore Old connection
             ConnectString = SaveOldConnectString;
 
             Debug.WriteLine(" -Try-2:" + SaveOldConnectString);
@@ -2816,7 +2816,7 @@ DEALLOCATE domainsCursor;
                 gNewCatalog = true;
             }
         }
-        //'Close Connection
+        //Close Connection
         if (gDbConn.State == System.Data.ConnectionState.Open)
             gDbConn.Close();
 
@@ -3071,7 +3071,7 @@ DEALLOCATE domainsCursor;
         if (pDbConn.State != System.Data.ConnectionState.Open)
             return false;
 
-        //'Return True on successfully connection
+        //Return True on successfully connection
         Debug.WriteLine("Connect Success");
         return true;
     }
