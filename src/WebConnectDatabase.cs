@@ -2346,20 +2346,13 @@ DEALLOCATE domainsCursor;
     public String GetSQLString()
     {
         String Sql;
-        int r;
         String Result = "";
-        r = 0;
-        if (r < SqlArray.Count)
+        for (int r = 0; r < SqlArray.Count; r++)
         {
-            do
-            {
-                Sql = SqlArray[r].ToString();
-                if (Sql.EndsWith("\n"))
-                    Sql = Sql.Substring(0, Sql.Length - 1);
-                Result = Result + Sql + ";\n\n";
-                r = r + 1;
-            }
-            while (r < SqlArray.Count);
+            Sql = SqlArray[r].ToString();
+            if (Sql.EndsWith("\n"))
+                Sql = Sql.Substring(0, Sql.Length - 1);
+            Result = Result + Sql + ";\n\n";
         }
         return Result;
     }
@@ -2407,18 +2400,9 @@ DEALLOCATE domainsCursor;
     /// </summary>
     public string GetDBErrorString()
     {
-        int r;
         String Result = "";
-        r = 0;
-        if (r < SqlErrors.Count)
-        {
-            do
-            {
-                Result = Result + SqlErrors[r].ToString() + ";\n";
-                r = r + 1;
-            }
-            while (r < SqlErrors.Count);
-        }
+        for (int r = 0; r < SqlErrors.Count; r++)
+            Result = Result + SqlErrors[r].ToString() + ";\n";
         return Result;
     }
 
@@ -2474,16 +2458,8 @@ DEALLOCATE domainsCursor;
         // Statements run in queue order, and a failure does not stop the rest. The result is true
         // only when no error was recorded.
         this.SqlErrors.Clear();
-        int i = 0;
-        if (i < SqlArray.Count)
-        {
-            do
-            {
-                this.ExecuteSQLString(SqlArray[i].ToString());
-                i = i + 1;
-            }
-            while (i < SqlArray.Count);
-        }
+        for (int i = 0; i < SqlArray.Count; i++)
+            this.ExecuteSQLString(SqlArray[i].ToString());
         return SqlErrors.Count <= 0;
     }
 
@@ -2628,36 +2604,25 @@ DEALLOCATE domainsCursor;
         // starting with '=' is ignored. Items are appended, so a second call duplicates them.
         if (System.IO.File.Exists("WebConnectDBSetup.txt"))
         {
-            String Line;
-            int i;
             CWebLang item;
             int p;
 
             string[] lines = System.IO.File.ReadAllLines("WebConnectDBSetup.txt");
 
-            i = 0;
-            if (i < lines.Length)
+            foreach (String Line in lines)
             {
-                do
+                if (!Line.StartsWith(";"))
                 {
-                    Line = lines[i];
-
-                    if (!Line.StartsWith(";"))
+                    p = Line.IndexOf("=");
+                    if (p > 0)
                     {
-                        p = Line.IndexOf("=");
-                        if (p > 0)
-                        {
-                            item = new CWebLang();
-                            item.Key = Line.Substring(0, p);
-                            item.Value = Line.Substring(p + 1);
+                        item = new CWebLang();
+                        item.Key = Line.Substring(0, p);
+                        item.Value = Line.Substring(p + 1);
 
-                            this.myLanguage.Add(item);
-                        }
+                        this.myLanguage.Add(item);
                     }
-
-                    i = i + 1;
                 }
-                while (i < lines.Length);
             }
         }
     }
