@@ -324,7 +324,6 @@ public partial class WebConnectDatabase
     // Write ConnectString.
     public static bool WriteConnectString(String ConnStr)
     {
-
         String folderCommon = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
         String NewFile = Path.Combine(folderCommon, @"Lanlevik Data\ConnectionService\Config");
@@ -2664,7 +2663,6 @@ DEALLOCATE domainsCursor;
     /// </summary>
     public bool SetInitialCatalog(String NewInitialCatalog)
     {
-
         Debug.WriteLine(">>SetInitialCatalog");
 
         this.SqlErrors.Clear();
@@ -2947,7 +2945,6 @@ DEALLOCATE domainsCursor;
     /// </summary>
     public String GetDBVersionExtendedProperty()
     {
-
         OleDbDataReader DataReader = null;
 
         using (OleDbCommand cmdDB = new OleDbCommand())
@@ -3243,7 +3240,6 @@ DEALLOCATE domainsCursor;
         // True when the query returns at least one row. No connection or an OLE DB error gives
         // false, so a failing check, such as no read access to msdb, makes ReadDatabaseConfig
         // queue the insert or job anyway.
-
         OleDbDataReader DataReader = null;
 
         bool bFound = false;
